@@ -1,0 +1,185 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace QVorbis
+{
+	public unsafe class Decoder : IDisposable
+	{
+		private QVorbisDecoder* m_decoder = null;
+
+		public Decoder()
+		{
+			// A null native handle is reported as out of memory.
+			m_decoder = QVorbisStaticFunctions.QV_CreateDecoder();
+			if (m_decoder == null)
+				throw new OutOfMemoryException();
+		}
+
+		/// <summary>
+		/// Clearing the pointer makes a second Dispose a no-op.
+		/// </summary>
+		private void dt()
+		{
+			if (m_decoder != null)
+			{
+				QVorbisStaticFunctions.QV_ReleaseDecoder(m_decoder);
+				m_decoder = null;
+			}
+		}
+
+		public void Create(Setup setup, int size)
+		{
+			QVorbisDecoderSetup* s = setup.DecoderSetup;
+			// The native call returns zero on failure.
+			if (QVorbisStaticFunctions.QV_SetupDecoder(m_decoder, s, (uint)size) == 0)
+				throw new Error("QV_SetupDecoder");
+		}
+
+		public void Reset()
+		{
+			QVorbisStaticFunctions.QV_ResetDecoder(m_decoder);
+		}
+
+		/// <summary>
+		/// Only an explicit Dispose releases the native object, since the false path frees nothing.
+		/// </summary>
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+		{
+			if (s)
+			{
+				dt();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+
+	public unsafe class Checker : IDisposable
+	{
+		private QVorbisSamplesChecker* m_checker = null;
+
+		public Checker()
+		{
+			m_checker = QVorbisStaticFunctions.QV_CreateSamplesChecker();
+			if (m_checker == null)
+				throw new OutOfMemoryException();
+		}
+
+		private void du()
+		{
+			if (m_checker != null)
+			{
+				QVorbisStaticFunctions.QV_ReleaseSamplesChecker(m_checker);
+				m_checker = null;
+			}
+		}
+
+		public void Setup(Setup setup)
+		{
+			if (QVorbisStaticFunctions.QV_SetupSamplesChecker(m_checker, setup.DecoderSetup) == 0)
+				throw new Error("QV_SetupSamplesChecker");
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+		{
+			if (s)
+			{
+				du();
+			}
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+
+	public class CRC32 {
+		public CRC32()
+		{
+			MakeTable();
+		}
+
+		static CRC32()
+		{
+		}
+
+		/// <summary>
+		/// Shared by all instances and filled once by the first constructor.
+		/// </summary>
+		private static UInt32[] CRC_TABLE;
+
+		public UInt32 CRC
+		{
+			get {
+				UInt32 calc = m_crc ^ 0xffffffff;
+				return calc;
+			}
+		}
+
+		/// <summary>
+		/// Continues from the running state, so calls over consecutive chunks equal one call over
+		/// their concatenation. The returned value is finalized, but the state is not reset.
+		/// </summary>
+		public UInt32 Generate(byte[] buffer, int start, int length)
+		{
+			UInt32 crc32 = m_crc;
+
+			for (int n = 0; n < length; n++)
+				crc32 = CRC_TABLE[(crc32 & 0xff) ^ buffer[start+n]] ^ (crc32 >> 8);
+
+			m_crc = crc32;
+
+			UInt32 calc = m_crc ^ 0xffffffff;
+			return calc;
+		}
+
+		public UInt32 Generate(byte[] buffer)
+		{
+			UInt32 crc32 = m_crc;
+
+			for (int n = 0; n < buffer.Length; n++)
+				crc32 = CRC_TABLE[(crc32 & 0xff) ^ buffer[n]] ^ (crc32 >> 8);
+
+			m_crc = crc32;
+
+			UInt32 calc = m_crc ^ 0xffffffff;
+			return calc;
+		}
+
+		/// <summary>
+		/// Starts at all ones, and CRC xors that back out.
+		/// </summary>
+		private UInt32 m_crc = 0xffffffff;
+
+		/// <summary>
+		/// Reflected table for polynomial 0xedb88320. Entry 128 shifts down to 1 over seven even
+		/// steps, and the eighth step gives exactly the polynomial.
+		/// </summary>
+		private static void MakeTable() {
+			if (CRC_TABLE != null)
+				return;
+
+			CRC_TABLE = new UInt32[256];
+
+			UInt32 poly = 0xedb88320;
+			
+			for (UInt32 c = 0; c < 256; ++c) {
+				UInt32 val = c;
+				for (UInt32 n = 0; n < 8; ++n) {
+					if ((val & 0x00000001) != 0)
+						val = (val >> 1) ^ poly;
+					else
+						val = (val >> 1);
+				}
+				CRC_TABLE[c] = val;
+			}
+
+		}
+	}
+}
