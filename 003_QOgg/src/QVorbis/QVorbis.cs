@@ -55,6 +55,17 @@ namespace QVorbis
       get { return m_setup; }
     }
 
+    public void Create(byte[] id, byte[] setup)
+    {
+      fixed (byte* i = id, s = setup)
+      {
+        if (Module.QV_SetupDecoderSetup(m_setup, i, id.Length, s, setup.Length) == 0)
+        {
+          throw new Error(nameof(Module.QV_SetupDecoderSetup));
+        }
+      }
+    }
+
     public int GetChannels()
     {
       return Module.QV_GetDecoderSetupChannels(m_setup);

@@ -10,7 +10,7 @@ namespace QVorbis
 		public Decoder()
 		{
 			// A null native handle is reported as out of memory.
-			m_decoder = QVorbisStaticFunctions.QV_CreateDecoder();
+			m_decoder = Module.QV_CreateDecoder();
 			if (m_decoder == null)
 				throw new OutOfMemoryException();
 		}
@@ -22,7 +22,7 @@ namespace QVorbis
 		{
 			if (m_decoder != null)
 			{
-				QVorbisStaticFunctions.QV_ReleaseDecoder(m_decoder);
+				Module.QV_ReleaseDecoder(m_decoder);
 				m_decoder = null;
 			}
 		}
@@ -31,13 +31,35 @@ namespace QVorbis
 		{
 			QVorbisDecoderSetup* s = setup.DecoderSetup;
 			// The native call returns zero on failure.
-			if (QVorbisStaticFunctions.QV_SetupDecoder(m_decoder, s, (uint)size) == 0)
+			if (Module.QV_SetupDecoder(m_decoder, s, (uint)size) == 0)
 				throw new Error("QV_SetupDecoder");
+		}
+
+		/// <summary>
+		/// Returns one array per channel, as long as the samples this packet completes, or null
+		/// when it completes none.
+		/// </summary>
+		public float[][] Decode(byte[] packet)
+		{
+			float** pcm;
+			int samples;
+			fixed (byte* p = packet)
+				samples = Module.QV_Decode(m_decoder, p, packet.Length, &pcm);
+			if (samples <= 0)
+				return null;
+
+			float[][] data = new float[Module.QV_GetDecoderSetupChannels(m_decoder->Setup)][];
+			for (int ch = 0; ch < data.Length; ch++)
+			{
+				data[ch] = new float[samples];
+				Marshal.Copy((IntPtr)pcm[ch], data[ch], 0, samples);
+			}
+			return data;
 		}
 
 		public void Reset()
 		{
-			QVorbisStaticFunctions.QV_ResetDecoder(m_decoder);
+			Module.QV_ResetDecoder(m_decoder);
 		}
 
 		/// <summary>
@@ -64,7 +86,7 @@ namespace QVorbis
 
 		public Checker()
 		{
-			m_checker = QVorbisStaticFunctions.QV_CreateSamplesChecker();
+			m_checker = Module.QV_CreateSamplesChecker();
 			if (m_checker == null)
 				throw new OutOfMemoryException();
 		}
@@ -73,15 +95,24 @@ namespace QVorbis
 		{
 			if (m_checker != null)
 			{
-				QVorbisStaticFunctions.QV_ReleaseSamplesChecker(m_checker);
+				Module.QV_ReleaseSamplesChecker(m_checker);
 				m_checker = null;
 			}
 		}
 
 		public void Setup(Setup setup)
 		{
-			if (QVorbisStaticFunctions.QV_SetupSamplesChecker(m_checker, setup.DecoderSetup) == 0)
+			if (Module.QV_SetupSamplesChecker(m_checker, setup.DecoderSetup) == 0)
 				throw new Error("QV_SetupSamplesChecker");
+		}
+
+		/// <summary>
+		/// The samples the packet completes, found from block sizes without decoding.
+		/// </summary>
+		public int Check(byte[] packet)
+		{
+			fixed (byte* p = packet)
+				return Module.QV_CheckSamples(m_checker, p, packet.Length);
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
