@@ -6,18 +6,6 @@ using Xunit;
 
 public class DecoderTests
 {
-    // The end-of-stream page's granule position, read from the page header.
-    static ulong LastGranule(string path)
-    {
-        using (FileStream fs = File.OpenRead(path))
-        {
-            QOgg.Checker checker = new QOgg.Checker(fs);
-            checker.ReadSetup();
-            while (checker.ReadPage()) { }
-            return checker.GranulePosition;
-        }
-    }
-
     [Theory]
     [InlineData("stereo.ogg", 2, 22050)]
     [InlineData("mono.ogg", 1, 8000)]
@@ -36,7 +24,7 @@ public class DecoderTests
         Assert.Equal(channels, BitConverter.ToUInt16(wav, 22));
         Assert.Equal(rate, BitConverter.ToInt32(wav, 24));
         Assert.Equal(16, BitConverter.ToUInt16(wav, 34));
-        long expected = (long)LastGranule(Programs.Data(name)) * channels * 2;
+        long expected = (long)Programs.LastGranule(name) * channels * 2;
         Assert.Equal(expected, BitConverter.ToUInt32(wav, 40));
         Assert.Equal(44 + expected, wav.Length);
 

@@ -10,6 +10,18 @@ static class Programs
         return Path.Combine(AppContext.BaseDirectory, "data", name);
     }
 
+    // The end-of-stream page's granule position of a test data file: the stream's length.
+    public static ulong LastGranule(string name)
+    {
+        using (FileStream fs = File.OpenRead(Data(name)))
+        {
+            QOgg.Checker checker = new QOgg.Checker(fs);
+            checker.ReadSetup();
+            while (checker.ReadPage()) { }
+            return checker.GranulePosition;
+        }
+    }
+
     public static string TempFolder()
     {
         string dir = Path.Combine(Path.GetTempPath(), "qtests-" + Guid.NewGuid().ToString("N"));

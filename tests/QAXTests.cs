@@ -8,14 +8,6 @@ public class QAXTests
 {
     const uint QAX1 = 0x31584151;
 
-    static ulong LastGranule(byte[] ogg)
-    {
-        QOgg.Checker checker = new QOgg.Checker(new MemoryStream(ogg));
-        checker.ReadSetup();
-        while (checker.ReadPage()) { }
-        return checker.GranulePosition;
-    }
-
     // A folder with two .ogg tracks and one .tta track.
     static string SourceFolder()
     {
@@ -66,8 +58,8 @@ public class QAXTests
         QAXReader.Item mono = Find(items, "mono");
         Assert.Equal("vorbis", stereo.Type);
         Assert.Equal("vorbis", mono.Type);
-        Assert.Equal(LastGranule(File.ReadAllBytes(Programs.Data("stereo.ogg"))), stereo.Samples);
-        Assert.Equal(LastGranule(File.ReadAllBytes(Programs.Data("mono.ogg"))), mono.Samples);
+        Assert.Equal(Programs.LastGranule("stereo.ogg"), stereo.Samples);
+        Assert.Equal(Programs.LastGranule("mono.ogg"), mono.Samples);
 
         ulong next = 0;
         foreach (QAXReader.Item item in items)
@@ -118,8 +110,8 @@ public class QAXTests
         Assert.Equal("7", items[3].Name);
         Assert.Equal("12", items[4].Name);
         Assert.Equal("vorbis", items[4].Type);
-        Assert.Equal(LastGranule(a), items[3].Samples);
-        Assert.Equal(LastGranule(b), items[4].Samples);
+        Assert.Equal(Programs.LastGranule("stereo.ogg"), items[3].Samples);
+        Assert.Equal(Programs.LastGranule("mono.ogg"), items[4].Samples);
     }
 
     [Fact]
@@ -138,7 +130,7 @@ public class QAXTests
             bool tta = name == "tone";
             Assert.Equal("QAS1", Encoding.ASCII.GetString(h.Signature));
             Assert.Equal(tta ? "TTA1" : "vorbis", Encoding.ASCII.GetString(h.Format).TrimEnd('\0'));
-            Assert.Equal(tta ? 3307UL : LastGranule(File.ReadAllBytes(Programs.Data("stereo.ogg"))), h.Samples);
+            Assert.Equal(tta ? 3307UL : Programs.LastGranule("stereo.ogg"), h.Samples);
             Assert.Equal(256UL, h.ContentPos);
             Assert.True(h.MetaDataPos >= h.ContentPos + h.ContentSize);
             Assert.Equal(file.Length, (long)h.MetaDataPos + h.MetaDataSize);
