@@ -50,7 +50,7 @@ namespace QAX
         /// </summary>
         private static readonly ulong[]
             BIN64 = new ulong[] {
-                0x80, 0x4000, 0x200000, 0x10000000, 0x08, 0x0400 
+                0x80, 0x4000, 0x200000, 0x10000000, 0x800000000, 0x40000000000
             };
 
         /// <summary>
