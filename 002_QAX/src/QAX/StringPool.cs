@@ -15,7 +15,7 @@ namespace QAX
         public StringPool()
         {
             _list = new List<string>();
-            _dict = new SortedDictionary<string, int>();
+            _dict = new SortedDictionary<string, int>(StringComparer.Ordinal);
         }
 
         /// <summary>
