@@ -21,12 +21,12 @@ namespace VA
         {
             byte[] buf = new byte[16];
 
-            _s.Read(buf, 0, 4);
+            _s.ReadExactly(buf, 0, 4);
             uint samples = BitConverter.ToUInt32(buf, 0);
             _items = new OVKItem[samples];
             for (uint i = 0; i < samples; i++)
             {
-                _s.Read(buf, 0, 16);
+                _s.ReadExactly(buf, 0, 16);
                 _items[i].Size = BitConverter.ToUInt32(buf, 0);
                 _items[i].Offset = BitConverter.ToUInt32(buf, 4);
                 _items[i].Sequence = BitConverter.ToUInt32(buf, 8);
@@ -55,7 +55,7 @@ namespace VA
         {
             byte[] bytes = new byte[_items[index].Size];
             _s.Seek(_items[index].Offset, SeekOrigin.Begin);
-            _s.Read(bytes, 0, bytes.Length);
+            _s.ReadExactly(bytes, 0, bytes.Length);
             return new MemoryStream(bytes);
         }
     }
