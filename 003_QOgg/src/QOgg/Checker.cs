@@ -1,14 +1,13 @@
 using System;
 using QVorbis;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace QOgg
 {
 	/// <summary>
 	/// Reads the three header packets, then audio pages, joining packets split across pages.
 	/// </summary>
-	public unsafe class Checker
+	public class Checker
 	{
 		private Reader m_reader;
 		private UInt32 m_SerialNo;
@@ -142,7 +141,6 @@ namespace QOgg
 		public UInt64 GranulePosition { get { return m_GranulePosition; } }
 		public byte[][] Packets { get { return m_Packets; } }
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public bool ReadPage()
 		{
 

@@ -7,7 +7,7 @@ namespace QOgg
 	/// Packets stays null when no page was read, and callers treat that as end of stream.
 	/// PendingPacketSize counts the bytes of a last packet that continues onto the next page.
 	/// </summary>
-	public unsafe struct Header
+	public struct Header
 	{
 		public byte Version;
 		public byte HeaderType;

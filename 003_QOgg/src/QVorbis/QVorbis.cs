@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace QVorbis
 {
@@ -31,7 +30,6 @@ namespace QVorbis
 
     public Setup()
     {
-      m_setup = null;
       m_setup = Module.QV_CreateDecoderSetup();
       // A null result is treated as out of memory, so a constructed Setup starts with a non-null
       // pointer.
@@ -40,7 +38,7 @@ namespace QVorbis
         throw new OutOfMemoryException();
       }
     }
-    private void ds()
+    private void Release()
     {
       if (m_setup != null)
       {
@@ -75,11 +73,11 @@ namespace QVorbis
       return Module.QV_GetDecoderSetupSamplingRate(m_setup);
     }
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
       if (disposing)
       {
-        ds();
+        Release();
       }
     }
     public void Dispose()

@@ -18,7 +18,7 @@ namespace QVorbis
 		/// <summary>
 		/// Clearing the pointer makes a second Dispose a no-op.
 		/// </summary>
-		private void dt()
+		private void Release()
 		{
 			if (m_decoder != null)
 			{
@@ -65,11 +65,11 @@ namespace QVorbis
 		/// <summary>
 		/// Only an explicit Dispose releases the native object, since the false path frees nothing.
 		/// </summary>
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+		protected virtual void Dispose(bool disposing)
 		{
-			if (s)
+			if (disposing)
 			{
-				dt();
+				Release();
 			}
 		}
 
@@ -91,7 +91,7 @@ namespace QVorbis
 				throw new OutOfMemoryException();
 		}
 
-		private void du()
+		private void Release()
 		{
 			if (m_checker != null)
 			{
@@ -115,11 +115,11 @@ namespace QVorbis
 				return Module.QV_CheckSamples(m_checker, p, packet.Length);
 		}
 
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+		protected virtual void Dispose(bool disposing)
 		{
-			if (s)
+			if (disposing)
 			{
-				du();
+				Release();
 			}
 		}
 
@@ -136,10 +136,6 @@ namespace QVorbis
 			MakeTable();
 		}
 
-		static CRC32()
-		{
-		}
-
 		/// <summary>
 		/// Shared by all instances and filled once by the first constructor.
 		/// </summary>
@@ -148,8 +144,7 @@ namespace QVorbis
 		public UInt32 CRC
 		{
 			get {
-				UInt32 calc = m_crc ^ 0xffffffff;
-				return calc;
+				return m_crc ^ 0xffffffff;
 			}
 		}
 
@@ -166,8 +161,7 @@ namespace QVorbis
 
 			m_crc = crc32;
 
-			UInt32 calc = m_crc ^ 0xffffffff;
-			return calc;
+			return m_crc ^ 0xffffffff;
 		}
 
 		public UInt32 Generate(byte[] buffer)
@@ -179,8 +173,7 @@ namespace QVorbis
 
 			m_crc = crc32;
 
-			UInt32 calc = m_crc ^ 0xffffffff;
-			return calc;
+			return m_crc ^ 0xffffffff;
 		}
 
 		/// <summary>
