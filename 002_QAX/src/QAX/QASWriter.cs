@@ -108,9 +108,9 @@ namespace QAX
                     ulong size = cw.Finish(ZERO_PAGE);
 
                     // Write MetaData Chunk
-                    byte[] bytes1 = SetupPool.MakeSetup(id, setup);
-                    byte[] bytes2 = cw.GetIndex();
-                    Chunk ch = MakeMetaDataChunk(bytes1, bytes2);
+                    byte[] setupBytes = SetupPool.MakeSetup(id, setup);
+                    byte[] indexBytes = cw.GetIndex();
+                    Chunk ch = MakeMetaDataChunk(setupBytes, indexBytes);
                     _s.Write(ch.Payload, 0, ch.Payload.Length);
 
                     // Format holds 12 bytes. "vorbis" fills 6 and the rest stay zero.
@@ -130,9 +130,9 @@ namespace QAX
         {
             TTAOutputer cw = new TTAOutputer(s);
             ulong contsize = cw.OutputContent(_s);
-            byte[] bytes1 = cw.GetSetup();
-            byte[] bytes2 = cw.GetIndex();
-            Chunk ch = MakeMetaDataChunk(bytes1, bytes2);
+            byte[] setupBytes = cw.GetSetup();
+            byte[] indexBytes = cw.GetIndex();
+            Chunk ch = MakeMetaDataChunk(setupBytes, indexBytes);
             _s.Write(ch.Payload, 0, ch.Payload.Length);
 
             ToBytes(_header.Format, "TTA1");

@@ -75,8 +75,8 @@ namespace QAX
                     qc.Setup(qs);
                     QAXContentWriter cw = new QAXContentWriter(_s);
                     // calculate duration
-                    ulong sample1 = 0;
-                    ulong sample2 = 0;
+                    ulong totalSamples = 0;
+                    ulong countedSamples = 0;
                     while (oc.ReadPage()) {
                         byte[][] ps = oc.Packets;
                         ulong pos = oc.GranulePosition;
@@ -93,7 +93,7 @@ namespace QAX
                         }
                         byte f = 0;
                         // Only frames written before any samples were counted get the start flag.
-                        if (sample2 == 0)
+                        if (countedSamples == 0)
                             f |= F_START;
                         if ((flags & QOgg.Header.HT_EOS) != 0)
                             f |= F_END;
@@ -102,11 +102,11 @@ namespace QAX
                         // If there is none, or it is zero, the counted sample total is used
                         // instead.
                         if ((flags & QOgg.Header.HT_EOS) != 0)
-                            sample1 = pos;
-                        sample2 += (ulong)samples;
+                            totalSamples = pos;
+                        countedSamples += (ulong)samples;
                     }
-                    if (sample1 == 0)
-                        sample1 = sample2;
+                    if (totalSamples == 0)
+                        totalSamples = countedSamples;
 
 
                     // finish
@@ -124,7 +124,7 @@ namespace QAX
                     // Read before the running offset advances, so this is the track's own start.
                     entry.Position = _cposition;
                     entry.Size = cw.Size;
-                    entry.Samples = sample1;
+                    entry.Samples = totalSamples;
                     entry.Props = null;
                     if (_props != null) {
                         entry.Props = _props.GetProperty(name, _strings);
@@ -204,7 +204,7 @@ namespace QAX
 
             int size = Marshal.SizeOf(typeof(QAXHeader)); 
             byte[] buffer = new byte[size];
-            GCHandle h = GCHandle.Alloc(buffer, GCHandleType. Pinned);
+            GCHandle h = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             try {
                 IntPtr p = h.AddrOfPinnedObject();
                 Marshal.StructureToPtr(block, p, false);

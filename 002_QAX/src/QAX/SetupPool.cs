@@ -27,8 +27,8 @@ namespace QAX
 
             System.Security.Cryptography.SHA1Managed hash;
             hash = new System.Security.Cryptography.SHA1Managed();
-            byte[] bytes2 = hash.ComputeHash(bytes);
-            string key = Utils.ToString(bytes2);
+            byte[] digest = hash.ComputeHash(bytes);
+            string key = Utils.ToString(digest);
             for (int i = 0; i < _list.Count; i++)
             {
                 if (_list[i].Key == key) return i;
@@ -37,7 +37,7 @@ namespace QAX
             int n = _list.Count;
             Setup s = default(Setup);
             s.Key = key;
-            s.Hash = bytes2;
+            s.Hash = digest;
             s.IdSize = id.Length;
             s.SetupSize = setup.Length;
             s.Payload = bytes;
@@ -119,12 +119,12 @@ namespace QAX
 
             System.Security.Cryptography.SHA1Managed hash;
             hash = new System.Security.Cryptography.SHA1Managed();
-            byte[] bytes2 = hash.ComputeHash(bytes);
+            byte[] digest = hash.ComputeHash(bytes);
 
             MemoryStream ms = new MemoryStream();
             using (BinaryWriter w = new BinaryWriter(ms))
             {
-                w.Write(bytes2);
+                w.Write(digest);
                 byte[] buf = new byte[16];
                 int a = Utils.ToBinary((ulong)id.Length, buf, 0, buf.Length);
                 int b = Utils.ToBinary((ulong)setup.Length, buf, a, buf.Length - a);

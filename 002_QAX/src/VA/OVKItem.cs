@@ -1,7 +1,7 @@
 namespace VA
 {
     /// <summary>
-    /// Seek index record per frame: sequence, byte offset, size and sample count.
+    /// One record per track of the pack: sequence, byte offset, size and sample count.
     /// </summary>
     public struct OVKItem {
         public uint Sequence;

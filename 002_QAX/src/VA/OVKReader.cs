@@ -22,9 +22,9 @@ namespace VA
             byte[] buf = new byte[16];
 
             _s.ReadExactly(buf, 0, 4);
-            uint samples = BitConverter.ToUInt32(buf, 0);
-            _items = new OVKItem[samples];
-            for (uint i = 0; i < samples; i++)
+            uint count = BitConverter.ToUInt32(buf, 0);
+            _items = new OVKItem[count];
+            for (uint i = 0; i < count; i++)
             {
                 _s.ReadExactly(buf, 0, 16);
                 _items[i].Size = BitConverter.ToUInt32(buf, 0);
