@@ -40,9 +40,9 @@ namespace QAX
                 idx += Utils.ToBinary((ulong)item.Index, buf, idx, buf.Length - idx);
                 w.Write(buf, 0, idx);
 
-                idx = Utils.ToBinary((ulong)item.Position, buf, 0, buf.Length);
-                idx += Utils.ToBinary((ulong)item.Size, buf, idx, buf.Length - idx);
-                idx += Utils.ToBinary((ulong)item.Samples, buf, idx, buf.Length - idx);
+                idx = Utils.ToBinary(item.Position, buf, 0, buf.Length);
+                idx += Utils.ToBinary(item.Size, buf, idx, buf.Length - idx);
+                idx += Utils.ToBinary(item.Samples, buf, idx, buf.Length - idx);
                 w.Write(buf, 0, idx);
 
                 if (item.Props == null)

@@ -73,11 +73,11 @@ namespace QAX
                 byte flags = 0;
                 if (current == 0)
                 {
-                    flags |= 1;
+                    flags |= QAXWriter.F_START;
                 }
                 if (current == _reader.Frames - 1)
                 {
-                    flags |= 2;
+                    flags |= QAXWriter.F_END;
                 }
 
                 // Output frame: the flags byte, the data length via Utils.WriteArray, the data,
@@ -107,7 +107,7 @@ namespace QAX
                 size_list.Add(frame_len);
             }
 
-            ulong next_position = QAXContentWriter.Finish(os, _size, 4096);
+            ulong next_position = QAXContentWriter.Finish(os, _size, QAXWriter.PAGE_UNIT);
             _pidx = size_list.ToArray();
             return next_position;
         }

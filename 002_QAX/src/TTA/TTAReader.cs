@@ -95,8 +95,7 @@ namespace TTA
                 // Every frame lasts the same fixed time, so samples per frame depend only on the
                 // rate: 44100 Hz gives about 46080, truncated. Frames rounds up, so 100000 samples
                 // at 46080 per frame makes 3 frames.
-                double d1 = FRAME_TIME * _header.SamplingRate;
-                _samplesPerFrame = (int)d1;
+                _samplesPerFrame = (int)(FRAME_TIME * _header.SamplingRate);
                 _frames = (int)(((long)_header.Samples + _samplesPerFrame - 1) / _samplesPerFrame);
             }
 
